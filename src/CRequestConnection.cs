@@ -428,9 +428,6 @@ namespace RalroVel
                     Application.DoEvents();
                 }
 
-				enCurrentState = CommunicationCurrentState.Connected;
-				CurrentStateChanged();
-
 				byte[] getData = Encoding.Unicode.GetBytes(sTag);
 				byte[] sendData = new byte[getData.Length + 4];
 				getData.CopyTo(sendData, 2);
@@ -444,6 +441,10 @@ namespace RalroVel
 				cSendSocket.Send(sendData);
 				
 				Application.DoEvents();
+
+				//Connected once the tag is out, so that no packet goes before it
+				enCurrentState = CommunicationCurrentState.Connected;
+				CurrentStateChanged();
 			}
 			catch (SocketException)
 			{
