@@ -19,6 +19,7 @@ namespace Example
         private CCalviTroSupport cCalviTroSupport = new CCalviTroSupport();
         private Queue<byte[]> qCommands = new Queue<byte[]>();
         private ushort usDeviceID;
+        private volatile bool bClosed;
 
         public ExampleForm(string sServerIP, ushort usServerPort, ushort usDeviceIDValue)
         {
@@ -41,7 +42,7 @@ namespace Example
             cRalroVel.ServerIP = sServerIP;
             cRalroVel.ServerPort = usServerPort;
             cRalroVel.ClientTag = "Example";
-            Load += delegate { cRalroVel.Running = true; };
+            Shown += delegate { cRalroVel.Running = true; };
         }
 
         /// <summary>
@@ -49,6 +50,12 @@ namespace Example
         /// </summary>
         private void Log(string sLine)
         {
+            if (bClosed)
+            {
+                // The window is going: the states of the release reach standard output only
+                Console.WriteLine(sLine);
+                return;
+            }
             if (InvokeRequired)
             {
                 BeginInvoke(new Action<string>(Log), sLine);
@@ -61,6 +68,12 @@ namespace Example
         private void RalroVel_ClientStateChangedEvent(CommunicationCurrentState enNewState)
         {
             Log("state " + enNewState);
+            if (bClosed && (enNewState == CommunicationCurrentState.Disconnected))
+            {
+                // The window is closed and the control has released the connection. Under Mono the
+                // Application.DoEvents calls of that release can take the quit message from Run, so end here.
+                Environment.Exit(0);
+            }
             if (enNewState == CommunicationCurrentState.Connected)
             {
                 BeginInvoke(new MethodInvoker(StartSequence));
@@ -107,9 +120,18 @@ namespace Example
             cRalroVel.SendCommand(cPacket);
         }
 
+        protected override void OnFormClosed(FormClosedEventArgs e)
+        {
+            bClosed = true;
+            base.OnFormClosed(e);
+        }
+
         private void RalroVel_PacketReceivedEvent(CCalviTroPacket cPacket)
         {
-            BeginInvoke(new PacketTransceiverEventDelegate(ShowPacket), cPacket);
+            if (!bClosed)
+            {
+                BeginInvoke(new PacketTransceiverEventDelegate(ShowPacket), cPacket);
+            }
         }
 
         private void ShowPacket(CCalviTroPacket cPacket)
