@@ -21,7 +21,7 @@ namespace RalroVel
             if (CollectRecord(usTransmitterID, byData) == 1)
             {
                 cDisplayResponseMessage.bAddParameters1 = true;
-                cDisplayResponseMessage.oParameters1 = new string[] { this.sCardNumber[usTransmitterID], this.sdate[usTransmitterID], this.sTime[usTransmitterID], this.sInOutTypeCode[usTransmitterID], this.sInOutType[usTransmitterID] };
+                cDisplayResponseMessage.oParameters1 = RecordFields(usTransmitterID);
             }
             else if ((this.bFirstE3[usTransmitterID] == false) && ((byData == 0xAA) || (byData == 0xAB) || (byData == 0xAC)))
             {
@@ -53,13 +53,21 @@ namespace RalroVel
             switch (CollectRecord(usTransmitterID, byData))
             {
                 case 1:
-                    this.sbStringBuilder[usTransmitterID].AppendLine(this.sCardNumber[usTransmitterID] + "," + this.sdate[usTransmitterID] + "," + this.sTime[usTransmitterID] + "," + this.sInOutTypeCode[usTransmitterID] + "," + this.sInOutType[usTransmitterID]);
+                    this.sbStringBuilder[usTransmitterID].AppendLine(string.Join(",", RecordFields(usTransmitterID)));
                     this.nTotalCards[usTransmitterID]++;
                     break;
                 case -1:
                     this.nDamagedRecs[usTransmitterID]++;
                     break;
             }
+        }
+
+        /// <summary>
+        /// The last good record of the device as text: card, date, time, code and type.
+        /// </summary>
+        private string[] RecordFields(ushort usTransmitterID)
+        {
+            return new string[] { this.sCardNumber[usTransmitterID], this.sdate[usTransmitterID], this.sTime[usTransmitterID], this.sInOutTypeCode[usTransmitterID], this.sInOutType[usTransmitterID] };
         }
 
         /// <summary>
