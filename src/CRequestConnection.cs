@@ -306,7 +306,7 @@ namespace RalroVel
 				else
 					throw new Exception();
 			}
-			catch (SocketException)
+			catch (Exception)
 			{
 				//Close client socket port
 				if (cSendSocket != null)

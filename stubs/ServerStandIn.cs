@@ -1,7 +1,7 @@
 /*
  * STAND-IN, not the real product: a plain replacement for the server that RalroVel connects to and
- * for the PX-series devices behind it, so that the library can be tried on one machine. It follows
- * ../shared/calvitro-device.md and nothing more: the tag, 7E-81 framing, client IDs from 1024, the
+ * for the PX-series devices behind it, so that the library can be tried on one machine. It does what
+ * the library expects and nothing more: the tag, 7E-81 framing, client IDs from 1024, the
  * five queries, device commands, full packets routed by usReceiverID, and cards held to a device as
  * lines "<device ID> <card> [<TT hex>]" on standard input.
  * Usage: mono ServerStandIn.exe [port (10000)] [device ID (1)] ...   Listens on 127.0.0.1 only.

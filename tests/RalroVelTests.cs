@@ -107,6 +107,19 @@ namespace RalroVel.Tests
         }
 
         [Fact]
+        public void AnAddressTheCheckRejectsFailsLikeARefusalAndTheNextServerIPConnects()
+        {
+            control.ServerIP = "";
+            control.ReconnectingTimeout = 1;
+            control.Running = true;
+            WaitFor(() => States().Count(state => state == CommunicationCurrentState.Failed) == 2, 2.5);
+            WaitFor(() => TextOf("txtCurrentStatus") == "Failed");
+
+            control.ServerIP = "127.0.0.1";
+            Connect();
+        }
+
+        [Fact]
         public void ServerQueriesGoOutFramedAndTheAnswersAreRaised()
         {
             Connect();
