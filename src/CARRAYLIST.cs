@@ -217,7 +217,7 @@ namespace RalroVel
                 retVal = null;
                 lock (SyncAL.SyncRoot)
                 {
-                    i = SyncAL.BinarySearch(value);
+                    i = SyncAL.IndexOf(value);
                     if (i >= 0)
                     {
                         retVal = SyncAL[i];
@@ -236,7 +236,7 @@ namespace RalroVel
                 retVal = null;
                 lock (SyncAL.SyncRoot)
                 {
-                    i = SyncAL.BinarySearch(value);
+                    i = SyncAL.IndexOf(value);
                     if (i >= 0)
                     {
                         retVal = SyncAL[i];

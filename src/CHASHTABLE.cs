@@ -22,7 +22,7 @@ namespace RalroVel
             {
                 lock (SyncHT.SyncRoot)
                 {
-                    retVal = SyncHT.GetEnumerator();
+                    retVal = new Hashtable(SyncHT).GetEnumerator();    // A copy, so that a later change does not break the enumeration
                 }
             }
             return retVal;

@@ -183,11 +183,11 @@ namespace RalroVel
             }
             public void Send() 
             {
-                try 
+                TimeSpan nWorkerTimeout = new TimeSpan(nTransmiterIdleTimeout);
+                bool bEventOccured = false;
+                do 
                 {
-                    TimeSpan nWorkerTimeout = new TimeSpan(nTransmiterIdleTimeout);
-                    bool bEventOccured = false;
-                    do 
+                    try 
                     {
                         if (qData.Count > 0) { // Check for new message in queue
                             byData = (byte[])qData.Data;
@@ -222,11 +222,14 @@ namespace RalroVel
                             }
                         }
                         Application.DoEvents();
-                    } while (bEventOccured == false); // Exit worker thread on exit event
-                }
-                catch (Exception) 
-                {
-                }
+                    }
+                    catch (Exception) 
+                    {
+                        // Only the frame that failed is lost: the thread goes on with the next ones
+                    }
+                } while (bEventOccured == false); // Exit worker thread on exit event
+                _eventAck.Close();                      // The job's own events end with its thread
+                _eventNack.Close();
             }
 
             public void Receive() 
@@ -262,7 +265,14 @@ namespace RalroVel
                                                         cSendReceiveResponseClass.bReceptionTimeout = false;
                                                         cSendReceiveResponseClass.byBuffer = new Byte[bMessageBuffer.Count];
                                                         bMessageBuffer.ReadAll().CopyTo (cSendReceiveResponseClass.byBuffer,0);
-                                                        SendReceiveCompleteDG(cSendReceiveResponseClass);
+                                                        try
+                                                        {
+                                                            SendReceiveCompleteDG(cSendReceiveResponseClass);
+                                                        }
+                                                        catch (Exception)
+                                                        {
+                                                            // A subscriber that fails must not end the reception
+                                                        }
                                                         Application.DoEvents();
                                                         // Make message buffer empty and reset state machine
                                                         bMessageBuffer.Clear (); 
@@ -313,7 +323,14 @@ namespace RalroVel
                                                     if (bStartPacketFound == true) { // Only if currently reception packet has started
                                                         CSendReceiveResponseClass cSendReceiveResponseClass = new CSendReceiveResponseClass();
                                                         cSendReceiveResponseClass.bReceptionTimeout = true;
-                                                        SendReceiveCompleteDG(cSendReceiveResponseClass);
+                                                        try
+                                                        {
+                                                            SendReceiveCompleteDG(cSendReceiveResponseClass);
+                                                        }
+                                                        catch (Exception)
+                                                        {
+                                                            // A subscriber that fails must not end the reception
+                                                        }
                                                         Application.DoEvents();
                                                     }
                                                     // Clear receiver internal variables and message buffer
@@ -326,6 +343,8 @@ namespace RalroVel
                            }
                            Application.DoEvents();
                     } while (bEventOccured == false); // Exit worker thread on exit event
+                    _eventAck.Close();                  // The job's own events end with its thread
+                    _eventNack.Close();
                 }
                 catch (Exception) 
                 {
@@ -335,18 +354,24 @@ namespace RalroVel
             // Error logging facilities
             public void LogError(string sMessage)
             {
-                EventLog cEventLog = new EventLog("Application", ".", "NetworkConnection.CTransparency");
-                cEventLog.WriteEntry(sMessage.Trim(), EventLogEntryType.Error);              
+                using (EventLog cEventLog = new EventLog("Application", ".", "NetworkConnection.CTransparency"))
+                {
+                    cEventLog.WriteEntry(sMessage.Trim(), EventLogEntryType.Error);
+                }
             }
             public void LogWarning(string sMessage)
             {
-                EventLog cEventLog = new EventLog("Application", ".", "NetworkConnection.CTransparency");
-                cEventLog.WriteEntry(sMessage.Trim(), EventLogEntryType.Warning);
+                using (EventLog cEventLog = new EventLog("Application", ".", "NetworkConnection.CTransparency"))
+                {
+                    cEventLog.WriteEntry(sMessage.Trim(), EventLogEntryType.Warning);
+                }
             }
             public void LogInformation(string sMessage)
             {
-                EventLog cEventLog = new EventLog("Application", ".", "NetworkConnection.CTransparency");
-                cEventLog.WriteEntry(sMessage.Trim(), EventLogEntryType.Information);
+                using (EventLog cEventLog = new EventLog("Application", ".", "NetworkConnection.CTransparency"))
+                {
+                    cEventLog.WriteEntry(sMessage.Trim(), EventLogEntryType.Information);
+                }
             }
         }
     }

@@ -43,12 +43,14 @@ namespace RalroVel.Tests
         {
             var sent = new List<byte>();
             var events = new List<CNetworkSendReceivedData>();
-            var transparency = new CTransparency(data => { lock (sent) sent.Add(data); });
+            bool bWriteFails = true;
+            var transparency = new CTransparency(data => { lock (sent) { if (bWriteFails) { bWriteFails = false; throw new ObjectDisposedException("socket"); } sent.Add(data); } });
             transparency.FrameTransceiverEvent += data => { lock (events) events.Add(data); };
             transparency.StartTransmitingFrame();
             transparency.StartReceivingFrame();
             try
             {
+                transparency.SendFrame(new byte[] { 9 });
                 transparency.SendFrame(new byte[] { 1, 0x7E, 0x81, 0x00, 2 });
                 WaitFor(() => { lock (events) return events.Any(data => data.bFrameSend); });
                 Assert.Equal(new byte[] { 0x7E, 1, 0, 0x7E, 0, 0x81, 0, 0, 2, 0x81 }, sent);
@@ -129,9 +131,15 @@ namespace RalroVel.Tests
             Assert.True(table.Remove(5));
             Assert.False(table.ContainsKey(5));
 
-            var sorted = new CARRAYLIST(new byte[] { 1, 2, 3 });
-            Assert.Equal((byte)2, sorted.Get((byte)2));
-            Assert.Equal(new byte[] { 1, 3 }, sorted.ReadAllToByte());
+            var unsorted = new CARRAYLIST(new byte[] { 3, 1, 2 });
+            Assert.Equal((byte)3, unsorted.Seek((byte)3));
+            Assert.Equal((byte)3, unsorted.Get((byte)3));
+            Assert.Equal(new byte[] { 1, 2 }, unsorted.ReadAllToByte());
+
+            var entries = table.GetEnumerator();
+            Assert.True(entries.MoveNext());
+            table.Add(500, 0);
+            Assert.True(entries.MoveNext());
 
             var fifo = new CQUEUE();
             fifo.Data = "a";

@@ -134,6 +134,7 @@ namespace RalroVel.Tests
             Assert.Equal(new byte[] { 0xFD, 0x03 }, server.ReadFrame());
             Assert.Equal(new byte[] { 0xFC, 0x03 }, server.ReadFrame());
 
+            control.PacketReceivedEvent += packet => { if (packet.usTransmitterID == 1023) throw new InvalidOperationException("a host's handler fails"); };
             server.WriteFrame(0xFF, 0x03, 0x00, 0x04);
             server.WriteFrame(0xFC, 0x03);
             WaitFor(() => Packets().Length == 2);
