@@ -498,9 +498,9 @@ namespace RalroVel
             {
                 if (this.InvokeRequired)
                 {
-                    DisplayConnectionStatusCallback MyDisplayCС = new DisplayConnectionStatusCallback(this.DisplayConnectionStatus);
+                    DisplayConnectionStatusCallback MyDisplayCallback = new DisplayConnectionStatusCallback(this.DisplayConnectionStatus);
                     // The arguments are boxed in the order the callback delegate declares them.
-                    this.BeginInvoke(MyDisplayCС, new object[] { (ushort)usPortNumber, (string)sIP, (CommunicationCurrentState)enNewState });
+                    this.BeginInvoke(MyDisplayCallback, new object[] { usPortNumber, sIP, enNewState });
                     Application.DoEvents();
                 }
                 else
