@@ -294,14 +294,14 @@ namespace RalroVel
                     sServerIP = (byte.Parse(arr[0])).ToString() + "." + (byte.Parse(arr[1])).ToString() + "." + (byte.Parse(arr[2])).ToString() + "." + (byte.Parse(arr[3])).ToString();
                     IPAddress aIPAdd = IPAddress.Parse(sServerIP);
                     //Create the server endpoint
-                    IPEndPoint reomteEndPoint = new IPEndPoint(aIPAdd, usServerPort);
+                    IPEndPoint remoteEndPoint = new IPEndPoint(aIPAdd, usServerPort);
 
                     IPHostEntry ipHost = Dns.GetHostEntry(Dns.GetHostName());
                     //Create the client endpoint
                     IPEndPoint localEndPoint = new IPEndPoint(ipHost.AddressList[0], 43789);
 
                     //Connect to remote device
-			        cSendSocket.BeginConnect(reomteEndPoint, new AsyncCallback(ConnectCallback), cSendSocket);
+			        cSendSocket.BeginConnect(remoteEndPoint, new AsyncCallback(ConnectCallback), cSendSocket);
 				}
 				else
 					throw new Exception();
@@ -401,14 +401,14 @@ namespace RalroVel
                     {
                         try
                         {
-                            acpSocket.BeginReceive(state.byBuffer, 0, 1024, SocketFlags.None, new AsyncCallback(ReadCallback), state);
+                            acpSocket.BeginReceive(state.byBuffer, 0, StateObject.BufferSize, SocketFlags.None, new AsyncCallback(ReadCallback), state);
                             Application.DoEvents();
 
                             bResult = true;
                         }
                         catch (SocketException _SocketException)
                         {
-                            if (_SocketException.ErrorCode == 10057)
+                            if (_SocketException.SocketErrorCode == SocketError.NotConnected)
                                 Application.DoEvents();
                             else
                                 throw new SocketException();
@@ -424,7 +424,7 @@ namespace RalroVel
                 }
                 else
                 {
-                    acpSocket.BeginReceive(state.byBuffer, 0, 1024, SocketFlags.None, new AsyncCallback(ReadCallback), state);
+                    acpSocket.BeginReceive(state.byBuffer, 0, StateObject.BufferSize, SocketFlags.None, new AsyncCallback(ReadCallback), state);
                     Application.DoEvents();
                 }
 
@@ -526,7 +526,7 @@ namespace RalroVel
 							
 							Application.DoEvents();
 							
-							state.WorkSocket.BeginReceive(state.byBuffer, 0, 1024, SocketFlags.None, new AsyncCallback(ReadCallback), state);
+							state.WorkSocket.BeginReceive(state.byBuffer, 0, StateObject.BufferSize, SocketFlags.None, new AsyncCallback(ReadCallback), state);
 				        }
 				        else
 				        {
