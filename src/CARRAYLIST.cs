@@ -41,7 +41,7 @@ namespace RalroVel
                 lock (SyncAL.SyncRoot)
                 {
                     if (value != null)
-                        SyncAL.AddRange((System.Collections.ICollection)value);
+                        SyncAL.AddRange(value);
                 }
             }
         }
@@ -56,7 +56,7 @@ namespace RalroVel
                 lock (SyncAL.SyncRoot)
                 {
                     if (value != null)
-                        SyncAL.AddRange((System.Collections.ICollection)value);
+                        SyncAL.AddRange(value);
                 }
             }
         }
@@ -94,7 +94,7 @@ namespace RalroVel
             {
                 lock (SyncAL.SyncRoot)
                 {
-                    SyncAL.AddRange((System.Collections.ICollection)value);
+                    SyncAL.AddRange(value);
                 }
             }
         }
@@ -105,7 +105,7 @@ namespace RalroVel
             {
                 lock (SyncAL.SyncRoot)
                 {
-                    SyncAL.AddRange((System.Collections.ICollection)value);
+                    SyncAL.AddRange(value);
                 }
             }
         }

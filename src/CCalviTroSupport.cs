@@ -242,14 +242,12 @@ namespace RalroVel
             byte[] byCommand = null;
             if (bSetOn == true)
             {
-                byte[] byCommand2 = { 0x00, 0x02, 0x17, 0x54 };
-                byCommand = byCommand2;
+                byCommand = new byte[] { 0x00, 0x02, 0x17, 0x54 };
                 byCommand[0] = byDeviceNumber;
             }
             else
             {
-                byte[] byCommand2 = { 0x00, 0x02, 0x17, 0x46 };
-                byCommand = byCommand2;
+                byCommand = new byte[] { 0x00, 0x02, 0x17, 0x46 };
                 byCommand[0] = byDeviceNumber;
             }
             return byCommand;
@@ -262,9 +260,9 @@ namespace RalroVel
 
         public byte[] SetTime(byte byDeviceNumber, byte byHour, byte byMinute, byte bySecond)
         {
-            byHour = (byte)(((byte)(byHour / 10)) * 16 + (byHour % 10));
-            byMinute = (byte)(((byte)(byMinute / 10)) * 16 + (byMinute % 10));
-            bySecond = (byte)(((byte)(bySecond / 10)) * 16 + (bySecond % 10));
+            byHour = (byte)((byHour / 10) * 16 + (byHour % 10));
+            byMinute = (byte)((byMinute / 10) * 16 + (byMinute % 10));
+            bySecond = (byte)((bySecond / 10) * 16 + (bySecond % 10));
 
             byte[] byCommand = { 0, 0x02, 0x0a, bySecond, byMinute, byHour };
             byCommand[0] = byDeviceNumber;
@@ -278,9 +276,9 @@ namespace RalroVel
 
         public byte[] SetDate(byte byDeviceNumber, byte byYear, byte byMonth, byte byDay, byte byDayOfWeek)
         {
-            byYear = (byte)(((byte)(byYear / 10)) * 16 + (byYear % 10));
-            byMonth = (byte)(((byte)(byMonth / 10)) * 16 + (byMonth % 10));
-            byDay = (byte)(((byte)(byDay / 10)) * 16 + (byDay % 10));
+            byYear = (byte)((byYear / 10) * 16 + (byYear % 10));
+            byMonth = (byte)((byMonth / 10) * 16 + (byMonth % 10));
+            byDay = (byte)((byDay / 10) * 16 + (byDay % 10));
 
             byte[] byCommand = { 0, 0x02, 0x0b, byDayOfWeek, byDay, byMonth, byYear };
             byCommand[0] = byDeviceNumber;
@@ -329,8 +327,7 @@ namespace RalroVel
 
             if (bFromToDateUsedValue == true)
             {
-                byte[] byCommand2 = { 0x00, 0x02, 0x19, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0xfd };
-                byCommand = byCommand2;
+                byCommand = new byte[] { 0x00, 0x02, 0x19, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0xfd };
                 byCommand[0] = byDeviceNumber;
                 byCommand[3] = byDayFrom;
                 byCommand[4] = byMonthFrom;
@@ -341,8 +338,7 @@ namespace RalroVel
             }
             else
             {
-                byte[] byCommand2 = { 0x00, 0x02, 0x0F, 0xfd };
-                byCommand = byCommand2;
+                byCommand = new byte[] { 0x00, 0x02, 0x0F, 0xfd };
                 byCommand[0] = byDeviceNumber;
             }
             return byCommand;

@@ -192,18 +192,18 @@ namespace RalroVel
                         if (qData.Count > 0) { // Check for new message in queue
                             byData = (byte[])qData.Data;
                             Application.DoEvents();
-                            SendTransparencyDG ((byte)0x7e); // Frame boundary start
+                            SendTransparencyDG (0x7e); // Frame boundary start
                             Application.DoEvents();
                             foreach (byte byBuffer in byData) 
                             {
                                 if ((byBuffer == 0x7e) || (byBuffer == 0x81) || (byBuffer == 0x00)) {
-                                    SendTransparencyDG ((byte)0x00); // Data escape
+                                    SendTransparencyDG (0x00); // Data escape
                                     Application.DoEvents();
                                 }
                                 SendTransparencyDG (byBuffer);
                                 Application.DoEvents();
                             } 
-                            SendTransparencyDG ((byte)0x81); // Frame boundary end                                   
+                            SendTransparencyDG (0x81); // Frame boundary end                                   
                             Application.DoEvents();
                             // Notify send complete event
                             CSendReceiveResponseClass cSendReceiveResponseClass = new CSendReceiveResponseClass();

@@ -343,7 +343,7 @@ namespace RalroVel
                 i = 0;
                 // Extract packet from byte array
                 if (byPacket.Length >= 2) {
-                    usTransmitterID = (ushort) ((ushort)byPacket[i + 1] * 256 + (ushort)byPacket[i]);
+                    usTransmitterID = (ushort) (byPacket[i + 1] * 256 + byPacket[i]);
                     i += 2;
                     // Only transmitter ID has been written in packet if its a transparent packet
                     if (usTransmitterID < 1024) { 
@@ -359,11 +359,11 @@ namespace RalroVel
                         }
                     } else {
                         if (byPacket.Length >= 8) {
-                            usReceiverID = (ushort) ((ushort)byPacket[i + 1] * 256 + (ushort)byPacket[i]);
+                            usReceiverID = (ushort) (byPacket[i + 1] * 256 + byPacket[i]);
                             i += 2;
-                            byDeviceID = (byte)byPacket[i];
+                            byDeviceID = byPacket[i];
                             i++;
-                            enCommandID = (CalviTroCommand) ((ushort)byPacket[i + 1] * 256 + (ushort)byPacket[i]);
+                            enCommandID = (CalviTroCommand) (byPacket[i + 1] * 256 + byPacket[i]);
                             i += 2;
                             enResponseID = (CalviTroResponse) byPacket[i];
                             i++;
@@ -424,7 +424,7 @@ namespace RalroVel
             bShowMessageLink = false;
             sMessageLink = "";
             bShowDeviceID = false;
-            usTransmitterID = (ushort)0;
+            usTransmitterID = 0;
             bAddParameters1 = false;
             oParameters1 = null;
             bSaveDataToFile = false;
